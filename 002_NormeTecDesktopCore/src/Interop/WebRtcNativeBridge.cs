@@ -42,6 +42,17 @@ public sealed class WebRtcNativeBridge : IDisposable
     private NativeErrorCallback? _errorCallback;
     private bool _disposed;
 
+    /// <summary>
+    /// Peer-connection states as the engine reports them through NativeConnectionStateCallback.
+    /// </summary>
+    public enum NativeConnectionState
+    {
+        Connected = 2,
+        Disconnected = 3,
+        Failed = 4,
+        Closed = 5
+    }
+
     private WebRtcNativeBridge(nint libraryHandle)
     {
         _libraryHandle = libraryHandle;

@@ -20,9 +20,7 @@ public static class SignalingEndpointResolver
         var explicitValue = Normalize(explicitEndpoint);
         if (explicitValue is not null)
         {
-            // When the explicit value is loopback and neither override applies, control falls
-            // through. The environment check below is then null, and the configured check returns
-            // the configured value even if it is loopback.
+            // When the explicit value is loopback and neither override applies, it is still used.
             if (IsLoopback(explicitValue))
             {
                 if (environmentEndpoint is not null)
@@ -43,6 +41,8 @@ public static class SignalingEndpointResolver
                         $"Ignoring loopback endpoint '{explicitValue}' in favour of configured endpoint '{configuredValue}'");
                     return Validate(configuredValue);
                 }
+
+                return Validate(explicitValue);
             }
             else
             {
