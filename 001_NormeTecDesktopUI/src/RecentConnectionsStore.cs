@@ -110,13 +110,13 @@ public static class RecentConnectionsStore
         }
     }
 
-    private static string NormalizePartnerId(string value)
+    internal static string NormalizePartnerId(string value)
     {
         return new string((value ?? string.Empty).Where(char.IsDigit).ToArray());
     }
 
     // Partner ids are 9 digits, shown as "NNN NNN NNN".
-    private static string FormatPartnerId(string digits)
+    internal static string FormatPartnerId(string digits)
     {
         // Non-9-digit ids are stored unformatted.
         if (digits.Length != 9)
