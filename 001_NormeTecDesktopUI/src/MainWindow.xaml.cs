@@ -26,8 +26,6 @@ public partial class MainWindow : Window, IDecodedVideoFrameSurface
     private RemoteSessionRuntime? _runtime;
     private HostCredentials? _credentials;
     private WriteableBitmap? _bitmap;
-    private uint _frameWidth;
-    private uint _frameHeight;
 
     public MainWindow()
     {
@@ -75,8 +73,6 @@ public partial class MainWindow : Window, IDecodedVideoFrameSurface
             }
 
             _bitmap.WritePixels(new Int32Rect(0, 0, width, height), bgra, width * 4, 0);
-            _frameWidth = (uint)width;
-            _frameHeight = (uint)height;
         });
     }
 
@@ -292,8 +288,8 @@ public partial class MainWindow : Window, IDecodedVideoFrameSurface
             position.Y,
             RemoteScreenHost.ActualWidth,
             RemoteScreenHost.ActualHeight,
-            _frameWidth,
-            _frameHeight);
+            (uint)(_bitmap?.PixelWidth ?? 0),
+            (uint)(_bitmap?.PixelHeight ?? 0));
         if (mapped is { } pixel)
         {
             SendInput(webRtc => send(webRtc, pixel.X, pixel.Y));
