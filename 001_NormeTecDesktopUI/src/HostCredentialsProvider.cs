@@ -30,10 +30,13 @@ public static class HostCredentialsProvider
         var legacyPath = GetLegacyHostCredentialsFilePath();
         if (TryLoadLegacyPlaintextCredentials(legacyPath, out var legacyCredentials))
         {
-            SaveHostCredentials(legacyCredentials);
-            // Deleted only after the encrypted copy is written, though a failed save is swallowed,
-            // so the legacy data could be lost.
-            TryDeleteFile(legacyPath);
+            // Deleted only after the encrypted copy is written; after a failed save the legacy file
+            // stays and is read again next time.
+            if (TrySaveHostCredentials(path, legacyCredentials))
+            {
+                TryDeleteFile(legacyPath);
+            }
+
             return legacyCredentials;
         }
 
@@ -58,7 +61,7 @@ public static class HostCredentialsProvider
             return envDeviceUid;
         }
 
-        if (TryLoadHostCredentials(GetHostCredentialsFilePath(), out var persistedCredentials)
+        if (TryLoadHostCredentials(GetHostCredentialsFilePath(), out var persistedCredentials, fillDeviceUid: false)
             && !string.IsNullOrWhiteSpace(persistedCredentials.DeviceUid))
         {
             return persistedCredentials.DeviceUid;
@@ -227,9 +230,10 @@ public static class HostCredentialsProvider
 
     /// <summary>
     /// Any failure, including a file encrypted by another Windows user, returns false rather than
-    /// throwing. Entries without id or password count as absent.
+    /// throwing. Entries without id or password count as absent. A blank stored uid is filled from
+    /// GetDeviceUid unless fillDeviceUid is false, as GetDeviceUid itself asks.
     /// </summary>
-    private static bool TryLoadHostCredentials(string path, out HostCredentials credentials)
+    private static bool TryLoadHostCredentials(string path, out HostCredentials credentials, bool fillDeviceUid = true)
     {
         credentials = new HostCredentials(string.Empty, string.Empty, string.Empty);
 
@@ -252,7 +256,7 @@ public static class HostCredentialsProvider
 
             credentials = stored with
             {
-                DeviceUid = string.IsNullOrWhiteSpace(stored.DeviceUid) ? GetDeviceUid() : stored.DeviceUid
+                DeviceUid = string.IsNullOrWhiteSpace(stored.DeviceUid) && fillDeviceUid ? GetDeviceUid() : stored.DeviceUid
             };
             return true;
         }
@@ -294,10 +298,10 @@ public static class HostCredentialsProvider
     }
 
     /// <summary>
-    /// Save failures are swallowed; callers still get the credentials back but they will not
-    /// survive a restart.
+    /// Save failures are swallowed and reported as false; callers still get the credentials back
+    /// but they will not survive a restart.
     /// </summary>
-    private static void TrySaveHostCredentials(string path, HostCredentials credentials)
+    private static bool TrySaveHostCredentials(string path, HostCredentials credentials)
     {
         try
         {
@@ -312,9 +316,11 @@ public static class HostCredentialsProvider
             // CurrentUser scope: only the same Windows user on this machine can decrypt the file.
             var encrypted = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
             File.WriteAllBytes(path, encrypted);
+            return true;
         }
         catch
         {
+            return false;
         }
     }
 

@@ -56,9 +56,20 @@ public class HostCredentialsProviderTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => HostCredentialsProvider.RotatePasswordAsync(_stub.Endpoint));
     }
 
+    [Fact]
+    public void LoadOrCreateHostCredentials_LegacyCredentialsSurviveTheMigration()
+    {
+        var stored = new HostCredentials("123456789", "secret", "desktop:legacy");
+        WriteLegacyCredentials(stored);
+
+        Assert.Equal(stored, HostCredentialsProvider.LoadOrCreateHostCredentials());
+        Assert.Equal(stored, HostCredentialsProvider.LoadOrCreateHostCredentials());
+    }
+
     // DPAPI is Windows-only, so elsewhere the stored credentials come from the legacy plaintext file.
     private void WriteLegacyCredentials(HostCredentials credentials)
     {
+        Directory.CreateDirectory(Path.Combine(_folder, "NormeTec"));
         File.Delete(Path.Combine(_folder, "NormeTec", "host-credentials.dat"));
         File.WriteAllText(Path.Combine(_folder, "NormeTec", "host-credentials.json"), JsonSerializer.Serialize(credentials));
     }
