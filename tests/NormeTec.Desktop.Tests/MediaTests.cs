@@ -28,6 +28,7 @@ public class MediaTests
     public async Task WebRtcSession_WithoutABridgeTracksStateAndRefusesNativeCalls()
     {
         var session = new WebRtcSession();
+        Assert.Null(session.CreateOfferOrNull());
 
         await session.StartAsync(sendsVideo: true);
         Assert.Equal(WebRtcConnectionState.Connected, session.State);

@@ -122,6 +122,49 @@ public sealed class RemoteSessionRuntimeTests : IDisposable
         Assert.Equal(RemoteSessionState.Connected, host.Runtime.State);
     }
 
+    [Fact]
+    public async Task PeerArrivalAfterAFatalSignalingErrorRestartsClipboardSync()
+    {
+        var (host, _, sessionId, _) = await StartPairAsync();
+
+        await host.Runtime.HandleSignalingMessageAsync(new SignalingMessage("session.error", sessionId, "server", new Dictionary<string, object> { ["code"] = "SESSION_CLOSED" }));
+        Assert.Equal(RemoteSessionState.Failed, host.Runtime.State);
+        Assert.False(host.Runtime.IsClipboardSyncActive);
+
+        await host.Runtime.HandleSignalingMessageAsync(new SignalingMessage("session.peer_joined", sessionId, "technician", new Dictionary<string, object>()));
+        Assert.Equal(RemoteSessionState.Connected, host.Runtime.State);
+        Assert.True(host.Runtime.IsClipboardSyncActive);
+    }
+
+    [Fact]
+    public async Task StartupFailureAfterWebRtcStartRetiresTheSession()
+    {
+        var (sessionId, password) = await _stub.RegisterHostAsync();
+        var host = Create();
+        host.Privacy.FailEnable = true;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => host.Runtime.StartAsync(Options(RemoteSessionRole.Host, sessionId, password, requirePrivacy: true)));
+        host.WebRtc.RaiseNativeState(4);
+
+        Assert.Equal(RemoteSessionState.Failed, host.Runtime.State);
+        Assert.Equal(WebRtcConnectionState.Disconnected, host.WebRtc.State);
+        Assert.Equal(0, host.Runtime.AutomaticReconnectStarts);
+    }
+
+    [Fact]
+    public async Task ReconnectFailsWhenTheRequiredCurtainCannotBeRestored()
+    {
+        var (sessionId, password) = await _stub.RegisterHostAsync();
+        var host = Create();
+        Assert.True(await host.Runtime.StartAsync(Options(RemoteSessionRole.Host, sessionId, password, requirePrivacy: true)));
+        host.Privacy.FailEnable = true;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => host.Runtime.ReconnectAsync());
+
+        Assert.NotEqual(RemoteSessionState.Connected, host.Runtime.State);
+        Assert.DoesNotContain("reconnected", host.Events);
+    }
+
     private async Task<(Side Host, Side Technician, string SessionId, string Password)> StartPairAsync()
     {
         var (sessionId, password) = await _stub.RegisterHostAsync();
@@ -145,8 +188,8 @@ public sealed class RemoteSessionRuntimeTests : IDisposable
         return side;
     }
 
-    private RemoteSessionOptions Options(RemoteSessionRole role, string sessionId, string token) =>
-        new(sessionId, sessionId, role.ToString(), role, token, _stub.Endpoint, RequirePrivacy: false);
+    private RemoteSessionOptions Options(RemoteSessionRole role, string sessionId, string token, bool requirePrivacy = false) =>
+        new(sessionId, sessionId, role.ToString(), role, token, _stub.Endpoint, requirePrivacy);
 
     private sealed class Side
     {
@@ -216,9 +259,12 @@ public sealed class RemoteSessionRuntimeTests : IDisposable
     {
         public List<string> Calls { get; } = new();
 
+        public bool FailEnable { get; set; }
+
         public Task CreateAsync(string sessionId, string tenantId, string actorId) => Record("create");
 
-        public Task EnableAsync(string sessionId, string tenantId, string actorId) => Record("enable");
+        public Task EnableAsync(string sessionId, string tenantId, string actorId) =>
+            FailEnable ? Task.FromException(new InvalidOperationException("curtain unavailable")) : Record("enable");
 
         public Task DisableAsync(string sessionId, string tenantId, string actorId) => Record("disable");
 

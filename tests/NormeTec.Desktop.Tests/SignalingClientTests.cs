@@ -43,4 +43,14 @@ public class SignalingClientTests
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => client.SendOfferAsync("123456789", "v=0"));
     }
+
+    [Fact]
+    public async Task ConnectsToTheRootNamespaceOfAnEndpointWithoutPath()
+    {
+        using var client = new SignalingClient(new Uri(_stub.Endpoint).GetLeftPart(UriPartial.Authority));
+
+        await client.ConnectAsync();
+
+        Assert.Equal(SignalingConnectionState.Connected, client.State);
+    }
 }

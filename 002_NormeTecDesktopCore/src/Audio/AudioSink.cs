@@ -49,7 +49,17 @@ public sealed class AudioSink : IDisposable
                 // Shared mode with 100 ms latency; if the default device rejects it, WaveOutEvent
                 // is tried next.
                 var player = new WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, 100);
-                player.Init(_bufferedWaveProvider);
+                try
+                {
+                    player.Init(_bufferedWaveProvider);
+                }
+                catch
+                {
+                    // The rejected player still holds the device, so it is released first.
+                    player.Dispose();
+                    throw;
+                }
+
                 output = player;
                 Console.WriteLine($"[{role}][RTP][AUDIO][SPEAKER] started WasapiOut device=default sampleRate={sampleRate} channels={channels}");
             }

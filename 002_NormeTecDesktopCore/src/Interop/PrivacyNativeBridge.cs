@@ -268,21 +268,14 @@ public sealed class PrivacyNativeBridge : IDisposable
             return bundledPath;
         }
 
-        // Walks from the application directory up to the filesystem root. The first candidate file
-        // that exists wins, so a nearer directory shadows a farther one.
-        DirectoryInfo? current = new(NativeLibrarySearchPath.ApplicationDirectory);
-
-        while (current is not null)
+        // Only the build output under the application directory is searched, never its ancestors,
+        // whose folders other users may write to. The first candidate file that exists wins.
+        foreach (var path in EnumerateLibraryCandidates(NativeLibrarySearchPath.ApplicationDirectory))
         {
-            foreach (var path in EnumerateLibraryCandidates(current.FullName))
+            if (File.Exists(path))
             {
-                if (File.Exists(path))
-                {
-                    return path;
-                }
+                return path;
             }
-
-            current = current.Parent;
         }
 
         return null;

@@ -33,13 +33,11 @@ public sealed class WebRtcNativeBridge : IDisposable
     private readonly DecodeH264Delegate _decodeH264;
     private readonly FreeH264BufferDelegate _freeH264Buffer;
     /// <summary>
-    /// The callback delegates are stored in fields so they stay reachable while native code holds
-    /// their function pointers; a collected delegate would leave the engine calling freed memory.
+    /// The callback delegates are stored per session handle until that session is destroyed, so
+    /// they stay reachable while native code holds their function pointers; a collected delegate
+    /// would leave the engine calling freed memory.
     /// </summary>
-    private NativeConnectionStateCallback? _connectionStateCallback;
-    private NativeH264SampleCallback? _h264SampleCallback;
-    private NativeAudioSampleCallback? _nativeAudioSampleCallback;
-    private NativeErrorCallback? _errorCallback;
+    private readonly Dictionary<nint, Delegate?[]> _sessionCallbacks = new();
     private bool _disposed;
 
     /// <summary>
@@ -145,7 +143,13 @@ public sealed class WebRtcNativeBridge : IDisposable
     public int DestroySession(nint sessionHandle)
     {
         EnsureNotDisposed();
-        return _destroySession(sessionHandle);
+        var result = _destroySession(sessionHandle);
+        lock (_sessionCallbacks)
+        {
+            _sessionCallbacks.Remove(sessionHandle);
+        }
+
+        return result;
     }
 
     /// <summary>
@@ -166,12 +170,11 @@ public sealed class WebRtcNativeBridge : IDisposable
     {
         EnsureNotDisposed();
 
-        // Each StartSession replaces the stored callbacks, so callbacks from an earlier session
-        // become collectable while it may still be running.
-        _connectionStateCallback = connectionStateCallback;
-        _h264SampleCallback = h264SampleCallback;
-        _nativeAudioSampleCallback = audioSampleCallback;
-        _errorCallback = errorCallback;
+        // Each session keeps its own callbacks, so starting another one does not release them.
+        lock (_sessionCallbacks)
+        {
+            _sessionCallbacks[sessionHandle] = [connectionStateCallback, h264SampleCallback, audioSampleCallback, errorCallback];
+        }
 
         // A null callback is passed as a zero pointer; sendVideo is marshalled as 1 or 0 to match
         // the native int parameter.
@@ -541,31 +544,21 @@ public sealed class WebRtcNativeBridge : IDisposable
             return bundled;
         }
 
-        // Walk up from the app directory to find the repo root
-        for (var directory = new DirectoryInfo(NativeLibrarySearchPath.ApplicationDirectory);
-            directory is not null;
-            directory = directory.Parent)
-        {
-            var match = EnumerateLibraryCandidates(directory.FullName)
-                .Where(File.Exists)
-                .Select(path => new FileInfo(path))
-                .OrderByDescending(file => file.LastWriteTimeUtc)
-                .FirstOrDefault();
+        // Only the build output under the app directory is searched, never its ancestors, whose
+        // folders other users may write to.
+        var match = EnumerateLibraryCandidates(NativeLibrarySearchPath.ApplicationDirectory)
+            .Where(File.Exists)
+            .Select(path => new FileInfo(path))
+            .OrderByDescending(file => file.LastWriteTimeUtc)
+            .FirstOrDefault();
 
-            if (match is not null)
-            {
-                return match.FullName;
-            }
-        }
-
-        return null;
+        return match?.FullName;
     }
 
     private static IEnumerable<string> EnumerateLibraryCandidates(string repositoryRoot)
     {
         var targetRoot = Path.Combine(repositoryRoot, "core-engine", "target");
-        // Without core-engine/target at this level nothing is produced and the search carries on
-        // to the parent.
+        // Without core-engine/target under this folder nothing is produced.
         if (!Directory.Exists(targetRoot))
         {
             yield break;

@@ -188,6 +188,14 @@ public sealed class RemoteSessionRuntime : IDisposable
             RuntimeDiagnostics.Write(options.Role == RemoteSessionRole.Host ? "HOST" : "TECHNICIAN", $"session startup failed: {ex}");
             _clipboardSync.Stop();
             StopHeartbeatLoop();
+            // Whatever already started is retired, so native callbacks cannot reconnect a failed
+            // start and no curtain or connection is left behind.
+            CancelReconnectLoop();
+            CleanupInputSession(InputSessionCleanupKind.Disconnect);
+            await _webRtc.StopAsync().ConfigureAwait(false);
+            await _signaling.DisconnectAsync("startup_failed").ConfigureAwait(false);
+            await DisablePrivacyIfNeededAsync().ConfigureAwait(false);
+            _activeOptions = null;
             State = RemoteSessionState.Failed;
             RaiseEvent("failed:" + ex.Message);
             throw;
@@ -313,9 +321,8 @@ public sealed class RemoteSessionRuntime : IDisposable
                         {
                             var offer = peerJoinSession.CreateOffer();
                             RuntimeDiagnostics.Write("HOST", $"Peer arrived (event={message.Event}) -> generating and sending offer; contains m=video: {offer.Contains("m=video", StringComparison.Ordinal)}");
-                            // Fire-and-forget: a failed send surfaces neither here nor in the
-                            // catch below, which only covers CreateOffer throwing synchronously.
-                            _ = _signaling.SendOfferAsync(_activeOptions.SessionId, offer);
+                            // A failed send, like CreateOffer throwing, is reported by the catch below.
+                            await _signaling.SendOfferAsync(_activeOptions.SessionId, offer).ConfigureAwait(false);
                         }
                         catch (Exception ex)
                         {
@@ -324,7 +331,13 @@ public sealed class RemoteSessionRuntime : IDisposable
                     }
                 }
 
-                // Any peer-arrival event forces Connected, even from Reconnecting or Failed.
+                // Any peer-arrival event forces Connected, even from Reconnecting or Failed; heartbeat
+                // and clipboard sync, which a failure stops, start again with it.
+                if (State == RemoteSessionState.Failed && _activeOptions is not null)
+                {
+                    StartHeartbeatLoop(_activeOptions.SessionId);
+                    _clipboardSync.Start();
+                }
                 if (State != RemoteSessionState.Connected)
                     State = RemoteSessionState.Connected;
                 RaiseEvent("peer_connected");
@@ -788,7 +801,7 @@ public sealed class RemoteSessionRuntime : IDisposable
             RuntimeDiagnostics.Write("HOST", "reconnect offer sent");
         }
 
-        // Privacy failures are logged inside the restore step and never fail the reconnect.
+        // A curtain that cannot be restored fails the reconnect, so the host screen is not exposed.
         await RestorePrivacyAfterReconnectAsync(options).ConfigureAwait(false);
         StartHeartbeatLoop(options.SessionId);
         await _signaling.SendConnectionStateAsync(options.SessionId, "connected").ConfigureAwait(false);
@@ -821,6 +834,7 @@ public sealed class RemoteSessionRuntime : IDisposable
         catch (Exception ex)
         {
             RuntimeDiagnostics.Write("HOST", "privacy restore after reconnect failed: " + ex.Message);
+            throw;
         }
     }
 

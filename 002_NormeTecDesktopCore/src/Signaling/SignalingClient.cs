@@ -667,13 +667,14 @@ public sealed class SignalingClient
                 break;
 
             // The ack is matched by prefix, so a connect ack for a different namespace is ignored
-            // and the connect wait times out.
+            // and the connect wait times out. The root namespace is acked without its slash.
             case '4' when packet.StartsWith(
                 "40",
                 StringComparison.Ordinal):
                 if (packet.StartsWith(
                     "40" + _namespace,
-                    StringComparison.Ordinal))
+                    StringComparison.Ordinal) ||
+                    (_namespace == "/" && !packet.StartsWith("40/", StringComparison.Ordinal)))
                 {
                     WriteDiagnostic("socketio.namespace.connected", packetType: "socketio.connect.ack");
                     _namespaceConnected = true;

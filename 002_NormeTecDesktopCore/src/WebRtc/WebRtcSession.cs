@@ -436,7 +436,9 @@ public sealed class WebRtcSession : IWebRtcSession
 
     public string? CreateOfferOrNull()
     {
-        return CreateOffer();
+        ThrowIfDisposed();
+        var offer = _bridge is null || _sessionHandle == IntPtr.Zero ? null : _bridge.CreateOffer(_sessionHandle);
+        return string.IsNullOrWhiteSpace(offer) ? null : offer;
     }
 
     public string GetLocalDescription()
