@@ -21,7 +21,7 @@ public sealed record SessionSecurityEvaluation
         IsAuthorized = isAuthorized;
         // Null, empty or whitespace reasons become "none", so consumers never see a null reason,
         // even for failed evaluations.
-        FailureReason = string.IsNullOrWhiteSpace(failureReason) ? "none" : failureReason;
+        FailureReason = string.IsNullOrWhiteSpace(failureReason) ? SessionFailureReason.None : failureReason;
         EvaluatedAtUtc = evaluatedAtUtc;
         IdleTimeoutAtUtc = idleTimeoutAtUtc;
         AbsoluteTimeoutAtUtc = absoluteTimeoutAtUtc;

@@ -1,5 +1,6 @@
 using NormeTec.Desktop.Core.Abstractions;
 using NormeTec.Desktop.Core.Configuration;
+using NormeTec.Desktop.Core.Logging;
 using NormeTec.Desktop.Core.Models;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -37,32 +38,32 @@ public sealed class SessionSecurityService : ISessionSecurityService
         var idleDeadline = lastActivityUtc.AddMinutes(_options.IdleTimeoutMinutes);
         var absoluteDeadline = token.IssuedAtUtc.AddMinutes(_options.AbsoluteTimeoutMinutes);
 
-        var failureReason = "none";
+        var failureReason = SessionFailureReason.None;
         var isAuthorized = true;
 
         if (_options.EnforceDeviceBinding && user.DeviceId != token.BoundDeviceId)
         {
-            failureReason = "device_binding_mismatch";
+            failureReason = SessionFailureReason.DeviceBindingMismatch;
             isAuthorized = false;
         }
         else if (token.ExpiresAtUtc <= now)
         {
-            failureReason = "token_expired";
+            failureReason = SessionFailureReason.TokenExpired;
             isAuthorized = false;
         }
         else if (idleDeadline <= now)
         {
-            failureReason = "idle_timeout_exceeded";
+            failureReason = SessionFailureReason.IdleTimeoutExceeded;
             isAuthorized = false;
         }
         else if (absoluteDeadline <= now)
         {
-            failureReason = "absolute_timeout_exceeded";
+            failureReason = SessionFailureReason.AbsoluteTimeoutExceeded;
             isAuthorized = false;
         }
         else if (_options.RequireMfaForPrivilegedRoles && RequiresMfa(user) && !user.MfaSatisfied)
         {
-            failureReason = "mfa_required";
+            failureReason = SessionFailureReason.MfaRequired;
             isAuthorized = false;
         }
 
@@ -71,7 +72,7 @@ public sealed class SessionSecurityService : ISessionSecurityService
         if (evaluation.IsAuthorized)
         {
             _logger.LogInformation(
-                new EventId(10001),
+                new EventId(LogEvents.SessionEvaluationPassed),
                 "Session security evaluation passed for UserId {UserId}, TenantId {TenantId}.",
                 user.UserId,
                 user.TenantId);
@@ -79,7 +80,7 @@ public sealed class SessionSecurityService : ISessionSecurityService
         else
         {
             _logger.LogWarning(
-                new EventId(10002),
+                new EventId(LogEvents.SessionEvaluationFailed),
                 "Session security evaluation failed for UserId {UserId}, TenantId {TenantId}. Reason: {FailureReason}.",
                 user.UserId,
                 user.TenantId,
