@@ -5,7 +5,7 @@ using System.Reflection;
 namespace NormeTec.Desktop.Core.Audio;
 
 /// <summary>
-/// Plays PCM16 audio frames received from the remote audio capture pipeline (§19.7).
+/// Plays PCM16 audio frames received from the remote audio capture pipeline.
 /// </summary>
 public sealed class AudioSink : IDisposable
 {
@@ -16,7 +16,7 @@ public sealed class AudioSink : IDisposable
     /// <summary>Largest PCM byte length passed to <see cref="PlayPcm16Le"/> this session (diagnostics).</summary>
     public int LastEnqueuedBytes { get; private set; }
 
-    /// <summary>When true, audible playback is suppressed but the pipeline still runs (§18.3).</summary>
+    /// <summary>When true, audible playback is suppressed but the pipeline still runs.</summary>
     public bool IsMuted { get; set; }
 
     /// <summary>
