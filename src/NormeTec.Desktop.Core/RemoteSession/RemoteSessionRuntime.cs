@@ -130,13 +130,13 @@ public sealed class RemoteSessionRuntime : IDisposable
             RuntimeDiagnostics.Write(options.Role == RemoteSessionRole.Host ? "HOST" : "TECHNICIAN", $"starting native WebRTC session; runtime role={options.Role} sendsVideo={sendsVideo}");
             // Pull the server's ICE/TURN configuration before the native peer
             // connection is created so relayed candidates are actually usable.
-            if (_webRtc is WebRtcSession natsWebRtc)
+            if (_webRtc is WebRtcSession nativeWebRtc)
             {
                 // Fetched before _webRtc.StartAsync because the native peer connection reads
                 // IceServersJson when it is created; setting it afterwards would leave relayed
                 // candidates unused for this session.
-                natsWebRtc.IceServersJson =
-                    await WebRtc.IceServersClient.FetchAsync(options.SignalingEndpoint).ConfigureAwait(false);
+                nativeWebRtc.IceServersJson =
+                    await IceServersClient.FetchAsync(options.SignalingEndpoint).ConfigureAwait(false);
             }
 
             await _webRtc.StartAsync(sendsVideo).ConfigureAwait(false);
@@ -146,18 +146,18 @@ public sealed class RemoteSessionRuntime : IDisposable
             _activeOptions = options;
 
             // Bind the native input-session context for this session.
-            if (_webRtc is WebRtcSession natSession)
+            if (_webRtc is WebRtcSession nativeSession)
             {
                 // A nonzero result aborts startup through the catch below, which leaves State as
                 // Failed and rethrows to the caller.
-                var result = natSession.StartInputSession(options.TenantId, options.SessionId, options.ActorId);
+                var result = nativeSession.StartInputSession(options.TenantId, options.SessionId, options.ActorId);
                 if (result != 0)
                     throw new InvalidOperationException($"Failed to start input session (result {result}).");
 
                 if (options.Role == RemoteSessionRole.Host)
                 {
                     // Host owns the video track and is the offerer.
-                    var offer = natSession.CreateOffer();
+                    var offer = nativeSession.CreateOffer();
                     RuntimeDiagnostics.Write("HOST", $"offer created; contains m=video: {offer.Contains("m=video", StringComparison.Ordinal)}");
                     await _signaling.SendOfferAsync(options.SessionId, offer).ConfigureAwait(false);
                     RuntimeDiagnostics.Write("HOST", "offer sent");
@@ -386,9 +386,8 @@ public sealed class RemoteSessionRuntime : IDisposable
             case "session.offer":
                 {
                     var roleTag = _activeOptions?.Role == RemoteSessionRole.Host ? "HOST" : "TECHNICIAN";
-                    var sessText = _activeOptions?.SessionId ?? "null";
                     var offerPayload = ExtractDataAsString(message);
-                    RuntimeDiagnostics.Write(roleTag, $"offer received; session={sessText}; payloadLength={offerPayload.Length}");
+                    RuntimeDiagnostics.Write(roleTag, $"offer received; session={_activeOptions?.SessionId ?? "null"}; payloadLength={offerPayload.Length}");
                     if (string.IsNullOrWhiteSpace(offerPayload))
                     {
                         RuntimeDiagnostics.Write(roleTag, "offer rejected: empty payload");
@@ -404,8 +403,7 @@ public sealed class RemoteSessionRuntime : IDisposable
                     }
                     catch (Exception ex)
                     {
-                        var failureTag = roleTag;
-                        RuntimeDiagnostics.Write(failureTag, $"native HandleOffer failed: {ex}");
+                        RuntimeDiagnostics.Write(roleTag, $"native HandleOffer failed: {ex}");
                         throw;
                     }
 
@@ -418,13 +416,11 @@ public sealed class RemoteSessionRuntime : IDisposable
                             // Calling GetLocalDescription after HandleOfferAsync is expected to
                             // return the answer the native layer produced for the offer.
                             answer = sessionForAnswer.GetLocalDescription();
-                            var answerTag = roleTag;
-                            RuntimeDiagnostics.Write(answerTag, $"local description obtained; answerLength={answer.Length}; contains m=video: {answer.Contains("m=video", StringComparison.Ordinal)}");
+                            RuntimeDiagnostics.Write(roleTag, $"local description obtained; answerLength={answer.Length}; contains m=video: {answer.Contains("m=video", StringComparison.Ordinal)}");
                         }
                         catch (Exception ex)
                         {
-                            var descriptionTag = roleTag;
-                            RuntimeDiagnostics.Write(descriptionTag, $"failed to obtain local answer: {ex}");
+                            RuntimeDiagnostics.Write(roleTag, $"failed to obtain local answer: {ex}");
                             throw;
                         }
 
@@ -441,15 +437,13 @@ public sealed class RemoteSessionRuntime : IDisposable
                         }
                         catch (Exception ex)
                         {
-                            var sendFailureTag = roleTag;
-                            RuntimeDiagnostics.Write(sendFailureTag, $"answer send failed: {ex}");
+                            RuntimeDiagnostics.Write(roleTag, $"answer send failed: {ex}");
                             throw;
                         }
                     }
                     else
                     {
-                        var noAnswerTag = roleTag;
-                        RuntimeDiagnostics.Write(noAnswerTag, $"cannot create answer: activeOptions={_activeOptions is not null}; webRtcType={_webRtc.GetType().FullName}");
+                        RuntimeDiagnostics.Write(roleTag, $"cannot create answer: activeOptions={_activeOptions is not null}; webRtcType={_webRtc.GetType().FullName}");
                     }
                     break;
                 }
@@ -471,8 +465,7 @@ public sealed class RemoteSessionRuntime : IDisposable
                     }
                     catch (Exception ex)
                     {
-                        var failureTag = roleTag;
-                        RuntimeDiagnostics.Write(failureTag, $"native HandleAnswer failed: {ex}");
+                        RuntimeDiagnostics.Write(roleTag, $"native HandleAnswer failed: {ex}");
                         throw;
                     }
                     break;
@@ -495,8 +488,7 @@ public sealed class RemoteSessionRuntime : IDisposable
                     }
                     catch (Exception ex)
                     {
-                        var failureTag = roleTag;
-                        RuntimeDiagnostics.Write(failureTag, $"native HandleIceCandidate failed: {ex}");
+                        RuntimeDiagnostics.Write(roleTag, $"native HandleIceCandidate failed: {ex}");
                         throw;
                     }
                     break;
@@ -779,11 +771,11 @@ public sealed class RemoteSessionRuntime : IDisposable
         if (_sessionTerminal || !ReferenceEquals(_activeOptions, options))
             throw new OperationCanceledException(cancellationToken);
 
-        if (_webRtc is WebRtcSession natSession)
+        if (_webRtc is WebRtcSession nativeSession)
         {
             // The native input session is bound again after every WebRTC reconnect, using the same
             // tenant, session and actor as at startup.
-            var result = natSession.StartInputSession(options.TenantId, options.SessionId, options.ActorId);
+            var result = nativeSession.StartInputSession(options.TenantId, options.SessionId, options.ActorId);
             if (result != 0)
                 throw new InvalidOperationException($"Failed to restart input session after reconnect (result {result}).");
         }
@@ -922,7 +914,7 @@ public sealed class RemoteSessionRuntime : IDisposable
         if (message.Payload.TryGetValue("message", out var messageValue) && messageValue is not null)
             return FormatPayloadValue(messageValue);
 
-        return System.Text.Json.JsonSerializer.Serialize(message.Payload);
+        return JsonSerializer.Serialize(message.Payload);
     }
 
     private static string FormatPayloadValue(object value) => value switch
@@ -943,7 +935,7 @@ public sealed class RemoteSessionRuntime : IDisposable
     {
         // No-op without an active session, so it is safe to call again after cleanup has already
         // run.
-        if (_webRtc is not WebRtcSession natSession || _activeOptions is null)
+        if (_webRtc is not WebRtcSession nativeSession || _activeOptions is null)
             return;
 
         try
@@ -951,15 +943,15 @@ public sealed class RemoteSessionRuntime : IDisposable
             switch (kind)
             {
                 case InputSessionCleanupKind.Revoke:
-                    natSession.RevokeInputSession(_activeOptions.TenantId, _activeOptions.SessionId);
+                    nativeSession.RevokeInputSession(_activeOptions.TenantId, _activeOptions.SessionId);
                     break;
                 case InputSessionCleanupKind.Expire:
-                    natSession.ExpireInputSession(_activeOptions.TenantId, _activeOptions.SessionId);
+                    nativeSession.ExpireInputSession(_activeOptions.TenantId, _activeOptions.SessionId);
                     break;
             }
             // Runs for every kind; Revoke and Expire first report their own reason to the native
             // layer.
-            natSession.DisconnectInputSession();
+            nativeSession.DisconnectInputSession();
         }
         catch (Exception ex)
         {
