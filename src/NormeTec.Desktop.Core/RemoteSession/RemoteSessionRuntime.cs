@@ -284,7 +284,7 @@ public sealed class RemoteSessionRuntime : IDisposable
         ThrowIfDisposed();
         ArgumentNullException.ThrowIfNull(message);
 
-        if (message.Event is null || string.IsNullOrWhiteSpace(message.Event))
+        if (string.IsNullOrWhiteSpace(message.Event))
         {
             // An empty event name marks the session Failed before throwing;
             // OnSignalingMessageAsync then raises "failed:".
@@ -531,17 +531,15 @@ public sealed class RemoteSessionRuntime : IDisposable
                     }
                     break;
                 }
-            // Unknown events fail the session. The cases below sit after default only by their
-            // position in the text; C# matches them by value, so they are still ignored without
-            // error.
+            case "session.requested":
+            case "session.heartbeat":
+                break;
+            // Unknown events fail the session.
             default:
                 {
                     State = RemoteSessionState.Failed;
                     throw new ArgumentException("Unsupported signaling message: " + message.Event, nameof(message));
                 }
-            case "session.requested":
-            case "session.heartbeat":
-                break;
         }
     }
 
@@ -619,8 +617,7 @@ public sealed class RemoteSessionRuntime : IDisposable
         if (_disposed || _sessionTerminal || _activeOptions is null)
             return;
 
-        // nativeState: 2=Connected, 3=Disconnected, 4=Failed, 5=Closed.
-        if (nativeState == 2)
+        if (nativeState == (int)WebRtcNativeBridge.NativeConnectionState.Connected)
         {
             if (State == RemoteSessionState.Reconnecting)
             {
@@ -632,7 +629,7 @@ public sealed class RemoteSessionRuntime : IDisposable
 
         // A Disconnected state can recover by itself, so reconnect waits for the policy's grace
         // period; Failed and Closed retry at once.
-        if (nativeState == 3)
+        if (nativeState == (int)WebRtcNativeBridge.NativeConnectionState.Disconnected)
         {
             State = RemoteSessionState.Reconnecting;
             RaiseEvent("webrtc_disconnected");
@@ -640,7 +637,8 @@ public sealed class RemoteSessionRuntime : IDisposable
             return;
         }
 
-        if (nativeState == 4 || nativeState == 5)
+        if (nativeState == (int)WebRtcNativeBridge.NativeConnectionState.Failed ||
+            nativeState == (int)WebRtcNativeBridge.NativeConnectionState.Closed)
         {
             State = RemoteSessionState.Reconnecting;
             RaiseEvent("webrtc_disconnected");
@@ -699,9 +697,7 @@ public sealed class RemoteSessionRuntime : IDisposable
     {
         // At most five attempts, and WebRtcReconnectPolicy.CanAttempt may end them sooner. Attempt
         // 1 runs without backoff because the caller already applied the initial delay.
-        for (var attempt = 1;
-             attempt <= 5;
-             attempt++)
+        for (var attempt = 1; attempt <= WebRtcReconnectPolicy.MaxAttempts; attempt++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (_disposed || _sessionTerminal || _activeOptions is null || generation != _reconnectLoopGeneration)
@@ -731,7 +727,7 @@ public sealed class RemoteSessionRuntime : IDisposable
                 // unobserved background tasks.
                 RuntimeDiagnostics.Write(
                     _activeOptions?.Role == RemoteSessionRole.Host ? "HOST" : "TECHNICIAN",
-                    $"reconnect attempt {attempt}/5 failed: {ex.Message}");
+                    $"reconnect attempt {attempt}/{WebRtcReconnectPolicy.MaxAttempts} failed: {ex.Message}");
             }
         }
 
