@@ -47,7 +47,7 @@ public sealed class PrivacyNativeBridge : IDisposable
         }
 
         // An explicit path never falls back. If the file is missing or fails to load, Load throws
-        // instead of trying the bundled, repository or bare-name lookups.
+        // instead of trying the bundled, build-output or bare-name lookups.
         if (!string.IsNullOrWhiteSpace(libraryPath))
         {
             libraryPath = Path.GetFullPath(libraryPath);
@@ -88,7 +88,7 @@ public sealed class PrivacyNativeBridge : IDisposable
         if (!NativeLibrary.TryLoad(LibraryName, out var fallbackHandle))
         {
             throw new DllNotFoundException(
-                "Unable to locate native library 'normetec_rust_core.dll'.");
+                $"Unable to locate native library '{LibraryName}'.");
         }
 
         return new PrivacyNativeBridge(fallbackHandle);
@@ -285,40 +285,18 @@ public sealed class PrivacyNativeBridge : IDisposable
     /// Candidates are yielded in priority order: release before debug, and the top-level output
     /// before deps. Nothing is yielded when core-engine/target does not exist.
     /// </summary>
-    private static IEnumerable<string> EnumerateLibraryCandidates(string repositoryRoot)
+    private static IEnumerable<string> EnumerateLibraryCandidates(string applicationDirectory)
     {
-        var targetRoot = Path.Combine(repositoryRoot, "core-engine", "target");
+        var targetRoot = Path.Combine(applicationDirectory, "core-engine", "target");
         if (!Directory.Exists(targetRoot))
         {
             yield break;
         }
 
-        yield return Path.Combine(
-            repositoryRoot,
-            "core-engine",
-            "target",
-            "release",
-            LibraryName);
-        yield return Path.Combine(
-            repositoryRoot,
-            "core-engine",
-            "target",
-            "release",
-            "deps",
-            LibraryName);
-        yield return Path.Combine(
-            repositoryRoot,
-            "core-engine",
-            "target",
-            "debug",
-            LibraryName);
-        yield return Path.Combine(
-            repositoryRoot,
-            "core-engine",
-            "target",
-            "debug",
-            "deps",
-            LibraryName);
+        yield return Path.Combine(targetRoot, "release", LibraryName);
+        yield return Path.Combine(targetRoot, "release", "deps", LibraryName);
+        yield return Path.Combine(targetRoot, "debug", LibraryName);
+        yield return Path.Combine(targetRoot, "debug", "deps", LibraryName);
 
         // Each subdirectory of target is then checked with the same four layouts, for example a
         // per-target build folder.

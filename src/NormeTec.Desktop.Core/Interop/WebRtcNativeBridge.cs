@@ -555,19 +555,19 @@ public sealed class WebRtcNativeBridge : IDisposable
         return match?.FullName;
     }
 
-    private static IEnumerable<string> EnumerateLibraryCandidates(string repositoryRoot)
+    private static IEnumerable<string> EnumerateLibraryCandidates(string applicationDirectory)
     {
-        var targetRoot = Path.Combine(repositoryRoot, "core-engine", "target");
+        var targetRoot = Path.Combine(applicationDirectory, "core-engine", "target");
         // Without core-engine/target under this folder nothing is produced.
         if (!Directory.Exists(targetRoot))
         {
             yield break;
         }
 
-        yield return Path.Combine(repositoryRoot, "core-engine", "target", "release", LibraryName);
-        yield return Path.Combine(repositoryRoot, "core-engine", "target", "release", "deps", LibraryName);
-        yield return Path.Combine(repositoryRoot, "core-engine", "target", "debug", LibraryName);
-        yield return Path.Combine(repositoryRoot, "core-engine", "target", "debug", "deps", LibraryName);
+        yield return Path.Combine(targetRoot, "release", LibraryName);
+        yield return Path.Combine(targetRoot, "release", "deps", LibraryName);
+        yield return Path.Combine(targetRoot, "debug", LibraryName);
+        yield return Path.Combine(targetRoot, "debug", "deps", LibraryName);
 
         // Extra subfolders of target, such as per-target-triple output folders, are searched with
         // the same release/debug layout.
