@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using NormeTec.Desktop.Core.RemoteSession;
 
 namespace NormeTec.Desktop.Core.Signaling;
 
@@ -17,7 +18,7 @@ public interface ISignalingClient : IDisposable
     /// <summary>
     /// Role and token are sent together so the session can be joined with the right permissions.
     /// </summary>
-    Task JoinSessionAsync(string sessionId, NormeTec.Desktop.Core.RemoteSession.RemoteSessionRole role, string token);
+    Task JoinSessionAsync(string sessionId, RemoteSessionRole role, string token);
     Task SendOfferAsync(string sessionId, string payload);
     Task SendAnswerAsync(string sessionId, string payload);
     Task SendIceCandidateAsync(string sessionId, string payload);

@@ -1,3 +1,5 @@
+using NormeTec.Desktop.Core.Diagnostics;
+
 namespace NormeTec.Desktop.Core.Signaling;
 
 public static class SignalingEndpointResolver
@@ -25,9 +27,9 @@ public static class SignalingEndpointResolver
             {
                 if (environmentEndpoint is not null)
                 {
-                    NormeTec.Desktop.Core.Diagnostics.RuntimeDiagnostics.Write(
+                    RuntimeDiagnostics.Write(
                         "SIGNALING",
-                        $"Ignoring loopback endpoint '{explicitValue}' in favour of SIGNALING_WEBSOCKET_URL");
+                        $"Ignoring loopback endpoint '{explicitValue}' in favour of {EnvironmentVariableName}");
                     return Validate(environmentEndpoint);
                 }
 
@@ -36,18 +38,14 @@ public static class SignalingEndpointResolver
                     configuredValue is not null &&
                     !IsLoopback(configuredValue))
                 {
-                    NormeTec.Desktop.Core.Diagnostics.RuntimeDiagnostics.Write(
+                    RuntimeDiagnostics.Write(
                         "SIGNALING",
                         $"Ignoring loopback endpoint '{explicitValue}' in favour of configured endpoint '{configuredValue}'");
                     return Validate(configuredValue);
                 }
+            }
 
-                return Validate(explicitValue);
-            }
-            else
-            {
-                return Validate(explicitValue);
-            }
+            return Validate(explicitValue);
         }
 
         if (environmentEndpoint is not null)
