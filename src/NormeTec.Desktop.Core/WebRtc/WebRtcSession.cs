@@ -1,5 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using NormeTec.Desktop.Core.Audio;
+using NormeTec.Desktop.Core.Diagnostics;
 using NormeTec.Desktop.Core.Interop;
 
 namespace NormeTec.Desktop.Core.WebRtc;
@@ -21,7 +23,7 @@ public sealed class WebRtcSession : IWebRtcSession
     private WebRtcNativeBridge.NativeH264SampleCallback? _nativeH264SampleCallback;
     private WebRtcNativeBridge.NativeAudioSampleCallback? _nativeAudioSampleCallback;
     private WebRtcNativeBridge.NativeErrorCallback? _nativeErrorCallback;
-    private volatile Audio.AudioSink? _audioSink;
+    private volatile AudioSink? _audioSink;
     private string? _inputTenantId;
     private string? _inputSessionId;
     private string? _inputActorId;
@@ -86,7 +88,7 @@ public sealed class WebRtcSession : IWebRtcSession
             if (!string.IsNullOrWhiteSpace(IceServersJson) && _sessionHandle != IntPtr.Zero)
             {
                 var iceApplied = _bridge.SetIceServers(_sessionHandle, IceServersJson);
-                Diagnostics.RuntimeDiagnostics.Write("ICE", iceApplied
+                RuntimeDiagnostics.Write("ICE", iceApplied
                     ? "STUN/TURN servers applied to native session"
                     : "Native library did not accept ICE servers (rebuild normetec_rust_core.dll); using default STUN");
             }
@@ -109,7 +111,7 @@ public sealed class WebRtcSession : IWebRtcSession
                 throw new InvalidOperationException($"Failed to start native WebRTC session (result {result}).");
             }
 
-            Diagnostics.RuntimeDiagnostics.Write("WEBRTC", $"PeerConnection created and native session started (sendsVideo={sendsVideo})");
+            RuntimeDiagnostics.Write("WEBRTC", $"PeerConnection created and native session started (sendsVideo={sendsVideo})");
         }
 
         // Set as soon as the native start call succeeds; native state callbacks may later change
@@ -430,7 +432,7 @@ public sealed class WebRtcSession : IWebRtcSession
             throw new InvalidOperationException("Failed to create WebRTC offer.");
         }
 
-        Diagnostics.RuntimeDiagnostics.Write("HOST", $"native offer created; contains m=video: {offer.Contains("m=video", StringComparison.Ordinal)}");
+        RuntimeDiagnostics.Write("HOST", $"native offer created; contains m=video: {offer.Contains("m=video", StringComparison.Ordinal)}");
         return offer;
     }
 
@@ -614,7 +616,7 @@ public sealed class WebRtcSession : IWebRtcSession
             State = WebRtcConnectionState.Disconnected;
         }
 
-        Diagnostics.RuntimeDiagnostics.Write("WEBRTC", $"PeerConnection state={messageText} nativeState={state}");
+        RuntimeDiagnostics.Write("WEBRTC", $"PeerConnection state={messageText} nativeState={state}");
         ConnectionStateChanged?.Invoke(state, messageText);
     }
 
@@ -676,7 +678,7 @@ public sealed class WebRtcSession : IWebRtcSession
         {
             // Sink format is fixed by the first sample; later rate or channel changes do not
             // recreate it. Role is HOST when this side sends video.
-            _audioSink ??= new Audio.AudioSink((int)sampleRate, channels, bitsPerSample: 16, role: _sendsVideo ? "HOST" : "TECHNICIAN") { IsMuted = _isAudioMuted };
+            _audioSink ??= new AudioSink((int)sampleRate, channels, bitsPerSample: 16, role: _sendsVideo ? "HOST" : "TECHNICIAN") { IsMuted = _isAudioMuted };
             AudioSampleReceived?.Invoke(payload, (int)sampleRate, channels);
             _audioSink.PlayPcm16Le(payload);
         }
