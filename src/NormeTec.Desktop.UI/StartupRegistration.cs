@@ -19,7 +19,7 @@ public static class StartupRegistration
             using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: false);
             var value = key?.GetValue(ValueName) as string;
             // Blank or non-string values count as disabled; registry errors also report disabled.
-            return value is not null && !string.IsNullOrWhiteSpace(value);
+            return !string.IsNullOrWhiteSpace(value);
         }
         catch
         {
