@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using NormeTec.Desktop.UI.Configuration;
 
 namespace NormeTec.Desktop.UI;
 

@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Runtime.InteropServices;
 using NormeTec.Desktop.Core.Models;
 

@@ -1,7 +1,6 @@
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text;
-using NormeTec.Desktop.Core.Diagnostics;
 using NormeTec.Desktop.Core.RemoteSession;
 
 namespace NormeTec.Desktop.Core.Signaling;
